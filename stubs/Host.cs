@@ -150,7 +150,6 @@ namespace Verse
             Messages.Live.Clear();
             Graphics.Drawn.Clear();
             SoundStarter.Played.Clear();
-            Log.Lines.Clear();
             return map;
         }
 
