@@ -161,13 +161,15 @@ namespace Verse
             return game;
         }
 
+        private static IEnumerable<Thing> SpawnedThings => Current.Game.Maps.SelectMany(m => m.things);
+
         /// <summary>
         /// Runs the game for the given ticks: each pawn spawned on a map ticks once a tick.
         /// </summary>
         public static void Tick(int ticks = 1)
         {
             for (int i = 0; i < ticks; i++)
-                foreach (Pawn pawn in Current.Game.Maps.SelectMany(m => m.things).OfType<Pawn>().ToList())
+                foreach (Pawn pawn in SpawnedThings.OfType<Pawn>().ToList())
                     pawn.Tick();
         }
 
@@ -176,7 +178,7 @@ namespace Verse
         /// </summary>
         public static void Draw()
         {
-            foreach (ThingWithComps thing in Current.Game.Maps.SelectMany(m => m.things).OfType<ThingWithComps>())
+            foreach (ThingWithComps thing in SpawnedThings.OfType<ThingWithComps>())
                 foreach (ThingComp comp in thing.AllComps)
                     comp.PostDraw();
         }
