@@ -81,16 +81,20 @@ namespace Verse
         }
 
         /// <summary>
-        /// Lowers hit points by the damage, tells PostApplyDamage how much was dealt, and kills the
-        /// thing when none are left.
+        /// Lowers hit points by the damage, or a pawn's health, as its body takes the damage and its
+        /// hit points stay whole. Tells PostApplyDamage how much was dealt, and kills the thing when
+        /// none is left.
         /// </summary>
         public void TakeDamage(DamageInfo dinfo)
         {
             if (Destroyed) return;
-            int dealt = Math.Min((int)dinfo.Amount, HitPoints);
-            HitPoints -= dealt;
+            SummaryHealthHandler body = (this as Pawn)?.health.summaryHealth;
+            int left = body != null ? MaxHitPoints - body.lost : HitPoints;
+            int dealt = Math.Min((int)dinfo.Amount, left);
+            if (body != null) body.lost += dealt;
+            else HitPoints -= dealt;
             PostApplyDamage(dinfo, dealt);
-            if (HitPoints <= 0) Kill(dinfo);
+            if (left - dealt <= 0) Kill(dinfo);
         }
 
         public virtual void PostApplyDamage(DamageInfo dinfo, float totalDamageDealt) { }
@@ -160,11 +164,14 @@ namespace Verse
         public Faction Faction;
         public Pawn_DraftController drafter;
         public Pawn_AbilityTracker abilities;
+        public readonly Pawn_HealthTracker health;
 
         public bool Dead { get; private set; }
         public bool Drafted => drafter != null && drafter.Drafted;
 
         public override string LabelShortCap => (kindDef?.label ?? def.label).CapitalizeFirst();
+
+        public Pawn() => health = new Pawn_HealthTracker { summaryHealth = { pawn = this } };
 
         public Lord GetLord() => Map?.lords.FirstOrDefault(lord => lord.ownedPawns.Contains(this));
 
@@ -192,6 +199,22 @@ namespace Verse
             var corpse = (Corpse)GenSpawn.Spawn(new Corpse { InnerPawn = this }, cell, map);
             def.race?.DeathActionWorker?.PawnDied(corpse, lord);
         }
+    }
+
+    /// <summary>
+    /// A pawn's health. The game spreads damage over body parts; here it is one sum of what is lost.
+    /// </summary>
+    public class Pawn_HealthTracker
+    {
+        public readonly SummaryHealthHandler summaryHealth = new SummaryHealthHandler();
+    }
+
+    public class SummaryHealthHandler
+    {
+        public Pawn pawn;
+        public int lost;
+
+        public float SummaryHealthPercent => 1f - (float)lost / pawn.MaxHitPoints;
     }
 
     public abstract class DeathActionWorker

@@ -170,14 +170,15 @@ namespace Verse
     {
         /// <summary>
         /// Hits every spawned thing within the radius once with the damage, or with the def's
-        /// default damage when none is given. Corpses are left whole.
+        /// default damage when none is given. Corpses and the ignored things are left whole.
         /// </summary>
         public static void DoExplosion(IntVec3 center, Map map, float radius, DamageDef damType, Thing instigator,
-            int damAmount = -1, float armorPenetration = -1f, Thing intendedTarget = null)
+            int damAmount = -1, float armorPenetration = -1f, Thing intendedTarget = null, List<Thing> ignoredThings = null)
         {
             float amount = damAmount >= 0 ? damAmount : damType.defaultDamage;
             Log.Message($"[stand-in] Explosion of {damType.defName} at {center}, radius {radius}.");
-            foreach (Thing thing in map.things.Where(t => !(t is Corpse) && t.Position.DistanceTo(center) <= radius).ToList())
+            foreach (Thing thing in map.things.Where(t => !(t is Corpse) && ignoredThings?.Contains(t) != true
+                && t.Position.DistanceTo(center) <= radius).ToList())
                 thing.TakeDamage(new DamageInfo(damType, amount, armorPenetration, -1f, instigator));
         }
     }

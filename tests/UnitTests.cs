@@ -31,7 +31,7 @@ namespace Garbenor.MechEVA.Tests
 
             Assert.True(sachiel.Dead);
             Assert.Equal(sachiel, Assert.Single(map.things.OfType<Corpse>()).InnerPawn);
-            Assert.Equal(50, colonist.MaxHitPoints - colonist.HitPoints);
+            Assert.Equal(50, colonist.health.summaryHealth.lost);
             Assert.Equal(new[] { "EVA_ATFieldCore" }, Items(map));
             IntVec3 core = map.things.Single(t => t.def?.defName == "EVA_ATFieldCore").Position;
             Assert.True(System.Math.Abs(core.x - 15) <= 4 && System.Math.Abs(core.z - 15) <= 4);
@@ -159,7 +159,7 @@ namespace Garbenor.MechEVA.Tests
             Assert.True(Assert.Single(unit.abilities.abilities).Activate(sachiel, sachiel));
 
             Assert.Contains(unit.Position, GenAdj.CellsAdjacentCardinal(sachiel));
-            Assert.Equal(250, sachiel.MaxHitPoints - sachiel.HitPoints);
+            Assert.Equal(250, sachiel.health.summaryHealth.lost);
             Assert.Equal(new[] { "Pawn_Melee_Punch_HitPawn at (15, 0, 15)" }, SoundStarter.Played);
         }
 
@@ -174,8 +174,9 @@ namespace Garbenor.MechEVA.Tests
             Props.explosionRadius = 2f;
             strike.Activate(sachiel, sachiel);
             Props.explosionRadius = 0f;
-            Assert.Equal(250, sachiel.MaxHitPoints - sachiel.HitPoints);
-            Assert.Equal(250, bystander.MaxHitPoints - bystander.HitPoints);
+            Assert.Equal(250, sachiel.health.summaryHealth.lost);
+            Assert.Equal(250, bystander.health.summaryHealth.lost);
+            Assert.Equal(0, unit.health.summaryHealth.lost);
 
             Assert.False(strike.Activate(unit, unit));
             Assert.Equal("Cannot target self.", Assert.Single(Messages.Live).text);

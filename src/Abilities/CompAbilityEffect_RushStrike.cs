@@ -4,6 +4,7 @@
  * target thing. FindAdjacentDashCell picks the landing cell, and Valid stops the caster from
  * choosing itself. Every setting is read from Props on each call.
  */
+using System.Collections.Generic;
 using RimWorld;
 using Verse;
 using Verse.Sound;
@@ -75,7 +76,7 @@ namespace Garbenor.MechEVA.Abilities
             // Deal damage / explosion at strike position
             if (Props.explosionRadius > 0f)
             {
-                // AoE counterstrike
+                // AoE counterstrike; the caster, now beside the target, is kept out of its own blast
                 GenExplosion.DoExplosion(
                     center:       strikePos,
                     map:          caster.Map,
@@ -84,7 +85,8 @@ namespace Garbenor.MechEVA.Abilities
                     instigator:   caster,
                     damAmount:    Props.damageAmount,
                     armorPenetration: Props.armorPenetration,
-                    intendedTarget: target.Thing
+                    intendedTarget: target.Thing,
+                    ignoredThings: new List<Thing> { caster }
                 );
                 Find.CameraDriver.shaker.DoShake(3f);
             }

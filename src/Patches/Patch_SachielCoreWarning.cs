@@ -1,5 +1,5 @@
 /*
- * Sends a one-time NERV letter when a Sachiel pawn's hit-point fraction falls to 30% or lower. The
+ * Sends a one-time NERV letter when a Sachiel pawn's summary health falls to 30% or lower. The
  * postfix runs after damage to every Thing, and anything that is not a living pawn of that def is
  * filtered out first.
  */
@@ -35,9 +35,9 @@ namespace Garbenor.MechEVA.Patches
             int id = pawn.thingIDNumber;
             if (_warned.Contains(id)) return;
 
-            // Example: 300 of 1000 hit points gives exactly 0.30, which is not above the
-            // threshold, so the warning fires.
-            float hp = (float)pawn.HitPoints / (float)pawn.MaxHitPoints;
+            // A pawn's damage falls on its body parts, so its health is read from the summary.
+            // Exactly 0.30 is not above the threshold, so the warning fires.
+            float hp = pawn.health.summaryHealth.SummaryHealthPercent;
             if (hp > WarningHpFraction) return;
 
             // The ID is recorded before the letter is sent, so further hits on the same pawn
