@@ -148,8 +148,7 @@ namespace Garbenor.MechEVA
             // spawned nothing.
             opts.Add(new FloatMenuOption(label, () =>
             {
-                Map map = myPawn.Map;
-                AngelWaveSpawner.SpawnWave(wave, map);
+                AngelWaveSpawner.SpawnWave(wave, myPawn.Map);
                 tracker.RecordSummon();
             }));
 

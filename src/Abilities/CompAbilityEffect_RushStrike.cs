@@ -100,7 +100,7 @@ namespace Garbenor.MechEVA.Abilities
 
                 DamageInfo dinfo = new DamageInfo(
                     def:               Props.damageDef,
-                    amount:            (float)Props.damageAmount,
+                    amount:            Props.damageAmount,
                     armorPenetration:  Props.armorPenetration,
                     angle:             -1f,
                     instigator:        caster

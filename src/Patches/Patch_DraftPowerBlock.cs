@@ -42,8 +42,7 @@ namespace Garbenor.MechEVA.Patches
         public static void Apply(Harmony harmony)
         {
             // Patch the draft setter
-            var draftedProp = typeof(Pawn_DraftController);
-            var setter = AccessTools.PropertySetter(draftedProp, "Drafted");
+            var setter = AccessTools.PropertySetter(typeof(Pawn_DraftController), "Drafted");
             if (setter != null)
             {
                 harmony.Patch(setter,
@@ -156,7 +155,7 @@ namespace Garbenor.MechEVA.Patches
         /// </summary>
         private static (object comp, float battery, float maxBattery) GetMechPowerInfo(Pawn pawn)
         {
-            var comp = (pawn.AllComps?.FirstOrDefault(c => c.GetType().Name == "CompMechSuit"));
+            var comp = pawn.AllComps?.FirstOrDefault(c => c.GetType().Name == "CompMechSuit");
             if (comp == null) return (null, 0f, 0f);
 
             var type = comp.GetType();
