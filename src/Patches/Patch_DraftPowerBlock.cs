@@ -90,7 +90,7 @@ namespace Garbenor.MechEVA.Patches
                 return false; // Block draft
             }
 
-            // Warn if running on emergency only (< 15%)
+            // Warn if running on emergency only (at or below 15%)
             if (maxBattery > 0f && battery / maxBattery <= EmergencyThreshold)
             {
                 Messages.Message(
@@ -128,7 +128,7 @@ namespace Garbenor.MechEVA.Patches
                     MessageTypeDefOf.NegativeEvent,
                     historical: false);
             }
-            // Emergency power drain while drafted (only when < 15%)
+            // Emergency power drain while drafted (only at or below 15%)
             else if (maxBattery > 0f && battery / maxBattery <= EmergencyThreshold)
             {
                 // The percent in the warning uses the battery read before this drain. The cast

@@ -13,7 +13,7 @@ namespace Garbenor.MechEVA.Patches
 {
     /// <summary>
     /// Patches Thing.PostApplyDamage to send a one-time NERV warning when
-    /// Sachiel's HP drops below 30%, alerting the player to the core detonation
+    /// Sachiel's health falls to 30% or lower, alerting the player to the core detonation
     /// threat before the pawn actually dies.
     /// </summary>
     [HarmonyPatch(typeof(Thing), nameof(Thing.PostApplyDamage))]
